@@ -41,7 +41,7 @@ namespace PayrollMailClient
                     // connection is made; disposing msg releases the file.
                     msg.Attachments.Add(new Attachment(AttachmentFullPath));
 
-                    SmtpClient client = new SmtpClient(SMTPHost, SMTPPort);
+                    using SmtpClient client = new SmtpClient(SMTPHost, SMTPPort);
 
                     //Если включено шифрование, тогда...
                     if (UseSSL) client.EnableSsl = true;

@@ -16,15 +16,19 @@ namespace PayrollMailClient.Tests;
 
 // Each test starts the SmtpServer package on a loopback port, with this class as its message store,
 // and calls the program's own entry point with ten arguments, as a user types them.
-public class MailTests : IMessageStore, IDisposable
+public class MailTests : IMessageStore, IAsyncLifetime
 {
     readonly List<(string Text, bool Secure, string User)> got = new();
     readonly CancellationTokenSource stop = new();
+    int quits;
     readonly string file = Path.Combine(Directory.CreateTempSubdirectory().FullName, "payslip.txt");
 
     public MailTests() => File.WriteAllText(file, "net pay 1000");
 
-    public void Dispose() => stop.Cancel();
+    // IAsyncLifetime, not IDisposable: the server disposes a disposable message store after each letter.
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public Task DisposeAsync() => Task.Run(stop.Cancel);
 
     public Task<SmtpResponse> SaveAsync(ISessionContext context, IMessageTransaction transaction, ReadOnlySequence<byte> buffer, CancellationToken cancellationToken)
     {
@@ -43,7 +47,9 @@ public class MailTests : IMessageStore, IDisposable
         var services = new SmtpServer.ComponentModel.ServiceProvider();
         services.Add(this);
         services.Add(new DelegatingUserAuthenticator((user, password) => user == "payroll" && password == "secret"));
-        _ = new SmtpServer.SmtpServer(options, services).StartAsync(stop.Token);
+        var server = new SmtpServer.SmtpServer(options, services);
+        server.SessionCreated += (_, e) => e.Context.CommandExecuting += (_, c) => { if (c.Command is QuitCommand) Interlocked.Increment(ref quits); };
+        _ = server.StartAsync(stop.Token);
         SpinWait.SpinUntil(() => IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Any(e => e.Port == port), 5000);
         return port;
     }
@@ -60,6 +66,7 @@ public class MailTests : IMessageStore, IDisposable
         var text = Assert.Single(got).Text;
         foreach (var part in new[] { "From: hr@example.com", "To: staff@example.com", "Subject: Payslip", "See attached.", "payslip.txt", Convert.ToBase64String(Encoding.ASCII.GetBytes("net pay 1000")) })
             Assert.Contains(part, text);
+        Assert.True(SpinWait.SpinUntil(() => Volatile.Read(ref quits) == 1, 5000), "the session was not closed with QUIT");
     }
 
     [Fact]
